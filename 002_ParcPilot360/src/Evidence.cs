@@ -49,14 +49,14 @@ namespace ParcPilot360
             var isVehicle = Catalog.Family(a) == "Véhicules routiers";
             if (isVehicle)
             {
-                string id = Identifier(a.@ref);
+                string id = Identifier(a.refCode);
                 // Identifiers shaped like the two French plate formats are searched without a
                 // label. Other vehicle references need a label keyword before them.
                 bool frenchPlate = Regex.IsMatch(id, @"^(?:[A-Z]{2}\d{3}[A-Z]{2}|\d{1,4}[A-Z]{1,3}\d{2,3})$");
-                return IdentifierInText(text, a.@ref, !frenchPlate);
+                return IdentifierInText(text, a.refCode, !frenchPlate);
             }
 
-            return IdentifierInText(text, a.parkNumber, true) || IdentifierInText(text, a.@ref, true) || IdentifierInText(text, a.serial, true);
+            return IdentifierInText(text, a.parkNumber, true) || IdentifierInText(text, a.refCode, true) || IdentifierInText(text, a.serial, true);
         }).ToList();
         public static void Associate(State s, DocumentRecord d)
         {
@@ -233,6 +233,6 @@ namespace ParcPilot360
         /// Vehicles are named by plate, other equipment by park number (or reference) and serial.
         /// Returns text only.
         /// </summary>
-        public static string Draft(State s, Finding f) { var a = s.assets.FirstOrDefault(x => x.id == f.asset); string l = a == null ? "Matériel à préciser" : a.name + " — " + (Catalog.Family(a) == "Véhicules routiers" ? "immatriculation " + a.@ref : "parc " + (a.parkNumber != "" ? a.parkNumber : a.@ref) + " / série " + a.serial); return "Objet : demande d’explications et de vérification — " + l + "\r\n\r\nMadame, Monsieur,\r\n\r\nLe suivi documentaire de notre matériel fait apparaître le point suivant : " + f.title + ".\r\n\r\nÉléments à examiner :\r\n" + f.details.Replace("\n", "\r\n") + "\r\n\r\nMerci de nous transmettre les justificatifs techniques et tarifaires correspondants, ainsi que, le cas échéant, les autorisations de travaux supplémentaires. Pour les interventions répétées, merci de préciser le diagnostic, les causes identifiées et les conditions de garantie ou de prise en charge prévues au contrat.\r\n\r\nCes constats appellent une vérification contradictoire ; ils ne préjugent pas de votre responsabilité. Nous vous invitons à proposer, si une erreur est confirmée, la correction de facture ou la prise en charge adaptée.\r\n\r\nCordialement,\r\n" + s.company.name + "\r\n\r\nBrouillon à vérifier avant envoi — aucun message n’a été envoyé."; }
+        public static string Draft(State s, Finding f) { var a = s.assets.FirstOrDefault(x => x.id == f.asset); string l = a == null ? "Matériel à préciser" : a.name + " — " + (Catalog.Family(a) == "Véhicules routiers" ? "immatriculation " + a.refCode : "parc " + (a.parkNumber != "" ? a.parkNumber : a.refCode) + " / série " + a.serial); return "Objet : demande d’explications et de vérification — " + l + "\r\n\r\nMadame, Monsieur,\r\n\r\nLe suivi documentaire de notre matériel fait apparaître le point suivant : " + f.title + ".\r\n\r\nÉléments à examiner :\r\n" + f.details.Replace("\n", "\r\n") + "\r\n\r\nMerci de nous transmettre les justificatifs techniques et tarifaires correspondants, ainsi que, le cas échéant, les autorisations de travaux supplémentaires. Pour les interventions répétées, merci de préciser le diagnostic, les causes identifiées et les conditions de garantie ou de prise en charge prévues au contrat.\r\n\r\nCes constats appellent une vérification contradictoire ; ils ne préjugent pas de votre responsabilité. Nous vous invitons à proposer, si une erreur est confirmée, la correction de facture ou la prise en charge adaptée.\r\n\r\nCordialement,\r\n" + s.company.name + "\r\n\r\nBrouillon à vérifier avant envoi — aucun message n’a été envoyé."; }
     }
 }

@@ -55,9 +55,10 @@ namespace ParcPilot360 {
      menu.Items.Add("Adresse pour les autres PC",null,(s,e)=>MessageBox.Show("https://"+Environment.MachineName+":8443/\nLe serveur doit rester allumé. Installez le certificat du site sur chaque poste."));
      menu.Items.Add("Réinitialiser les comptes",null,(s,e)=>{if(MessageBox.Show("Supprimer tous les comptes et recréer un administrateur ?\nLes matériels et documents seront conservés.","ParcPilot360",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes) return;service.BeginAccountReset();using(AccountRecoveryForm recovery=new AccountRecoveryForm(service)){recovery.ShowDialog();}});
      menu.Items.Add("Arrêter le serveur",null,(s,e)=>Application.ExitThread());
-     // The event name carries the current user's SID, so only a process under the same account can
-     // ask this server to reset accounts.
-     string trigger="Local\\ParcPilot360Recovery-"+WindowsIdentity.GetCurrent().User.Value;
+     // The event name carries the current user's SID (the account name where the platform gives no
+     // SID), so only a process under the same account can ask this server to reset accounts.
+     string account;try{account=WindowsIdentity.GetCurrent().User.Value;}catch(NotImplementedException){account=WindowsIdentity.GetCurrent().Name;}
+     string trigger="Local\\ParcPilot360Recovery-"+account;
      var reset=new System.Threading.EventWaitHandle(false,System.Threading.EventResetMode.AutoReset,trigger);
      // Polled once a second on the UI thread so the recovery dialog opens there. WaitOne(0) never
      // blocks, and the auto-reset event is consumed by one tick.
