@@ -29,7 +29,7 @@ check "WindowsRequirements.Tests() (lanceur)" "^PASS" "csharp -r:out/demo/ParcPi
 
 # The preview seeds its site in the temp folder; that site then serves the command-line jobs.
 $server --preview-site > "$work/preview.log" 2>&1 &
-check "--preview-site" "Dépôt Horizon" "wait_for 90 'curl -sf http://127.0.0.1:8444/' && curl -s -c $work/jar -d '{\"login\":\"demo\",\"password\":\"DemoLocal2026!\"}' http://127.0.0.1:8444/api/login && curl -s -b $work/jar http://127.0.0.1:8444/api/state"
+check "--preview-site" "Dépôt Horizon" "wait_for 90 'grep -q Preview $work/preview.log' && curl -s -c $work/jar -d '{\"login\":\"demo\",\"password\":\"DemoLocal2026!\"}' http://127.0.0.1:8444/api/login && curl -s -b $work/jar http://127.0.0.1:8444/api/state"
 pkill -f -- "--preview-site"; sleep 1
 site="$work/site"; cp -r "$work/ParcPilot360V5-preview" "$site"
 check "--record-usage" "OK : moyenne de 7.5 h/j, 5 jours" "$server --record-usage $site MH001 7.5 5"
@@ -40,7 +40,7 @@ sed -i "s/\"asset\":\"$id\"/\"asset\":\"MH-001\"/g" "$site/site.json"
 check "--record-repair-identifiers" "OK : 2 enregistrement" "$server --record-repair-identifiers $site && ! grep -q MH-001 $site/site.json"
 check "--verify-live-anticipation" "seuil heures 1700" "$server --verify-live-anticipation $site | grep -A9 'OK : pays FR, matériels 4, suivis 5'"
 check "--verify-recovery-copy" "OK : sauvegarde réelle restaurée" "$server --verify-recovery-copy $site"
-archive=$(ls "$site"/sauvegardes/site-*.zip | head -n 1)
+archive=$(ls "$site"/sauvegardes/site-*.zip | head -n 1); archive=${archive:-$site/aucune-archive.zip}
 check "--verify-backup" "OK : archive complète" "$server --verify-backup $archive"
 check "--restore-archive" "matériels 4, suivis 5" "$server --restore-archive $archive $work/restored && $server --verify-live-anticipation $work/restored"
 check "--restore-archive vers un dossier existant refusé" "nouveau dossier vide" "! $server --restore-archive $archive $work/restored"
@@ -55,7 +55,7 @@ check "serveur --open-browser : fenêtre ParcPilot360_Application.exe" '"ParcPil
 pkill -f "ParcPilot360_(Server|Application)"; sleep 1
 
 mono out/demohost/ParcPilot360_DemoHost.exe --preview-demo > "$work/demo-preview.log" 2>&1 &
-check "ParcPilot360_DemoHost.exe --preview-demo" "Fourgon atelier" "wait_for 90 'curl -sf http://127.0.0.1:8445/' && curl -s -c $work/jar2 -d '{\"login\":\"demo\",\"password\":\"DemoLocal2026!\"}' http://127.0.0.1:8445/api/login && curl -s -b $work/jar2 http://127.0.0.1:8445/api/state"
+check "ParcPilot360_DemoHost.exe --preview-demo" "Fourgon atelier" "wait_for 90 'grep -q 8445 $work/demo-preview.log' && curl -s -c $work/jar2 -d '{\"login\":\"demo\",\"password\":\"DemoLocal2026!\"}' http://127.0.0.1:8445/api/login && curl -s -b $work/jar2 http://127.0.0.1:8445/api/state"
 pkill -f -- "--preview-demo"
 check "ParcPilot360_Demo.exe --verify-demo" "^OK" "mono out/demo/ParcPilot360_Demo.exe --verify-demo $work/preuve.png && test -s $work/preuve.png && cat $work/preuve.png.txt"
 finish
