@@ -15,12 +15,12 @@ namespace Microsoft.Web.WebView2.WinForms
     public class WebView2 : Control
     {
         readonly TextBox page = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill, AutoSize = false };
-        public WebView2() { Controls.Add(page); }
         public Color DefaultBackgroundColor { get => page.BackColor; set => page.BackColor = value; }
         public CoreWebView2 CoreWebView2 { get; private set; }
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
         {
-            if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(this);
+            // The page box joins the control here, once it is laid out in its shown window.
+            if (CoreWebView2 == null) { Controls.Add(page); CoreWebView2 = new CoreWebView2(this); }
             return Task.FromResult(0);
         }
         internal void Show(string text) { page.Text = text; }
