@@ -22,7 +22,7 @@ namespace ParcPilot360 {
    if(Dates.P(c.end)==null)throw new Exception("Renseignez la date d’échéance du contrat.");
    if(c.start!=""&&(Dates.P(c.start)==null||Dates.P(c.start)>Dates.P(c.end)))throw new Exception("Date de début invalide ou postérieure à l’échéance.");
    if(existing==null)c.id=Dates.Id();
-   int i=s.Db.data.contracts.FindIndex(x=>x.id==c.id);if(i<0)s.Db.data.contracts.Add(c);else s.Db.data.contracts[i]=c;return c;}
+   SiteService.Replace(s.Db.data.contracts,c,x=>x.id);return c;}
   /// <summary>
   /// Expiry dates from today on, earliest first; days counts the days left.
   /// </summary>
@@ -50,7 +50,7 @@ namespace ParcPilot360 {
    if(Dates.P(issue.date)==null||Dates.P(issue.date)>DateTime.Today)throw new Exception("Date du constat invalide ou future.");
    if(!Statuses.Contains(issue.status))throw new Exception("État du signalement incorrect.");
    if(existing==null){issue.id=Dates.Id();issue.photos=new List<string>();issue.reporter=u.name;}else{issue.photos=existing.photos;issue.reporter=existing.reporter;}
-   int i=s.Db.data.issues.FindIndex(x=>x.id==issue.id);if(i<0)s.Db.data.issues.Add(issue);else s.Db.data.issues[i]=issue;}
+   SiteService.Replace(s.Db.data.issues,issue,x=>x.id);}
  }
  public static class BulkReadings {
   /// <summary>
@@ -62,7 +62,7 @@ namespace ParcPilot360 {
    var added=new List<Reading>();int n=0;
    foreach(string raw in (csv??"").Replace("\r","").Split('\n')){n++;if(raw.Trim()=="")continue;
     try{string[] p=raw.Split(';');if(p.Length<4)throw new Exception("attendu : identifiant;date;km;heures.");
-     var m=s.Db.data.assets.Where(a=>Evidence.Identifier(p[0])!=""&&Evidence.Identifier(a.refCode)==Evidence.Identifier(p[0])).ToList();if(m.Count!=1)throw new Exception("matériel « "+p[0].Trim()+" » introuvable.");
+     var m=FollowupRepair.Matching(s.Db.data,p[0]);if(m.Count!=1)throw new Exception("matériel « "+p[0].Trim()+" » introuvable.");
      s.RequireAsset(u,m[0].id);var r=new Reading{asset=m[0].id,date=p[1].Trim(),km=Number(p[2]),hours=Number(p[3])};
      if(s.Db.data.readings.Any(x=>x.asset==r.asset&&x.date==r.date))throw new Exception("Un relevé existe déjà à cette date.");
      Engine.ValidateReading(s.Db.data,r,"","",historical);s.Db.data.readings.Add(r);added.Add(r);}
@@ -88,10 +88,14 @@ namespace ParcPilot360 {
   /// one asset whose refCode matches it. Saves only when something changed; returns the count.
   /// </summary>
   public static int Ensure(SiteService s,string actor="Démarrage du serveur"){lock(s.Gate){
-   int n=0;var assets=s.Db.data.assets;
-   Func<string,string> fix=value=>{if(assets.Any(a=>a.id==value))return value;var m=assets.Where(a=>Evidence.Identifier(value)!=""&&Evidence.Identifier(a.refCode)==Evidence.Identifier(value)).ToList();if(m.Count!=1)return value;n++;return m[0].id;};
+   int n=0;
+   Func<string,string> fix=value=>{if(s.Db.data.assets.Any(a=>a.id==value))return value;var m=Matching(s.Db.data,value);if(m.Count!=1)return value;n++;return m[0].id;};
    foreach(var r in s.Db.data.rules)r.asset=fix(r.asset);foreach(var r in s.Db.data.readings)r.asset=fix(r.asset);foreach(var j in s.Db.data.jobs)j.asset=fix(j.asset);
    if(n>0)s.Persist("Suivis rattachés à l’identifiant interne de leur matériel : "+n,actor);return n;}}
+  /// <summary>
+  /// The assets whose refCode reads as the given identifier once normalized; none for an empty one.
+  /// </summary>
+  public static List<Asset> Matching(State s,string identifier){string id=Evidence.Identifier(identifier);return s.assets.Where(a=>id!=""&&Evidence.Identifier(a.refCode)==id).ToList();}
   public static int Record(string root){
    // Same rule as UsageSetup.Record: the server holds this name, so this only runs while it is stopped.
    using(var mutex=new Mutex(false,"Local\\ParcPilot360SiteServer")){bool owned=false;

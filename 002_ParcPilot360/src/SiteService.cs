@@ -122,7 +122,7 @@ namespace ParcPilot360
  /// <summary>
  /// Replaces the first item with the same id, or appends one if none matches.
  /// </summary>
- static void Replace<T>(List<T> list,T item,Func<T,string> id){int i=list.FindIndex(x=>id(x)==id(item));if(i<0)list.Add(item);else list[i]=item;}
+ internal static void Replace<T>(List<T> list,T item,Func<T,string> id){int i=list.FindIndex(x=>id(x)==id(item));if(i<0)list.Add(item);else list[i]=item;}
  public object Action(SiteUser u,SiteRequest request){lock(Gate){
  // Only the stored record counts: the caller must still be enabled with an unchanged stamp. The
  // revision must equal the one the client last saw, otherwise Conflict is thrown. The whole
