@@ -20,7 +20,9 @@ finish() { echo "$passed passed, $failed failed"; [ "$failed" -eq 0 ]; exit $?; 
 
 dotnet build ParcPilot360.slnx -nologo -v q -clp:ErrorsOnly || { failed=1; finish; }
 work=$(mktemp -d); server="mono $PWD/out/server/ParcPilot360_Server.exe"
-trap 'pkill -f "ParcPilot360_(Server|DemoHost|Application)" 2>/dev/null; rm -rf "$work"' EXIT
+# Only the programs that this run started are ended, by their PID, with the windows they started.
+started=""; stop() { for p in "$@"; do pkill -P "$p"; kill "$p"; done 2>/dev/null; sleep 1; }
+trap 'stop $started; rm -rf "$work"' EXIT
 export TMPDIR="$work"
 
 for t in site road anticipation contracts load recovery; do check "--test-$t" "^PASS" "$server --test-$t"; done
@@ -28,9 +30,9 @@ check "WindowsRequirements.Tests() (serveur)" "^PASS" "csharp -r:out/server/Parc
 check "WindowsRequirements.Tests() (lanceur)" "^PASS" "csharp -r:out/demo/ParcPilot360_Demo.exe -e 'ParcPilot360.WindowsRequirements.Tests();'"
 
 # The preview seeds its site in the temp folder; that site then serves the command-line jobs.
-$server --preview-site > "$work/preview.log" 2>&1 &
+$server --preview-site > "$work/preview.log" 2>&1 & preview=$!; started="$started $!"
 check "--preview-site" "Dépôt Horizon" "wait_for 90 'grep -q Preview $work/preview.log' && curl -s -c $work/jar -d '{\"login\":\"demo\",\"password\":\"DemoLocal2026!\"}' http://127.0.0.1:8444/api/login && curl -s -b $work/jar http://127.0.0.1:8444/api/state"
-pkill -f -- "--preview-site"; sleep 1
+stop $preview
 site="$work/site"; cp -r "$work/ParcPilot360V5-preview" "$site"
 check "--record-usage" "OK : moyenne de 7.5 h/j, 5 jours" "$server --record-usage $site MH001 7.5 5"
 check "--record-hours-followup" "seuil 1700 h" "$server --record-hours-followup $site MH001 $(date -d '-30 days' +%F) 1200 500"
@@ -48,14 +50,14 @@ check "--restore-archive vers un dossier existant refusé" "nouveau dossier vide
 # The server's start on a configured site: HTTPS on 8443, automatic backup, client window.
 mkdir -p "$work/data" && cp -r "$site" "$work/data/ParcPilot360Site"
 cert="$HOME/.config/.mono/httplistener/8443.pem"
-XDG_DATA_HOME="$work/data" $server --open-browser > "$work/server.log" 2>&1 &
+XDG_DATA_HOME="$work/data" $server --open-browser > "$work/server.log" 2>&1 & site_server=$!; started="$started $!"
 check "serveur : site HTTPS" "ParcPilot360" "wait_for 90 'curl -sf --cacert $cert https://localhost:8443/' && curl -s --cacert $cert https://localhost:8443/"
 check "serveur : sauvegarde automatique au démarrage" "site-auto-r" "wait_for 30 'ls $work/data/ParcPilot360Site/sauvegardes/site-auto-r*.zip' && ls $work/data/ParcPilot360Site/sauvegardes"
 check "serveur --open-browser : fenêtre ParcPilot360_Application.exe" '"ParcPilot360"' "wait_for 60 'xwininfo -root -tree | grep -q \\\"ParcPilot360\\\":' && xwininfo -root -tree"
-pkill -f "ParcPilot360_(Server|Application)"; sleep 1
+stop $site_server
 
-mono out/demohost/ParcPilot360_DemoHost.exe --preview-demo > "$work/demo-preview.log" 2>&1 &
+mono out/demohost/ParcPilot360_DemoHost.exe --preview-demo > "$work/demo-preview.log" 2>&1 & demo=$!; started="$started $!"
 check "ParcPilot360_DemoHost.exe --preview-demo" "Fourgon atelier" "wait_for 90 'grep -q 8445 $work/demo-preview.log' && curl -s -c $work/jar2 -d '{\"login\":\"demo\",\"password\":\"DemoLocal2026!\"}' http://127.0.0.1:8445/api/login && curl -s -b $work/jar2 http://127.0.0.1:8445/api/state"
-pkill -f -- "--preview-demo"
+stop $demo
 check "ParcPilot360_Demo.exe --verify-demo" "^OK" "mono out/demo/ParcPilot360_Demo.exe --verify-demo $work/preuve.png && test -s $work/preuve.png && cat $work/preuve.png.txt"
 finish

@@ -88,6 +88,9 @@ namespace ParcPilot360 {
    var van=SelfTest.Add(s,admin,"Fourgon","AB-123-CD","Utilitaire");DateTime lastCt=today.AddMonths(-23);
    SelfTest.Do(s,admin,"road_controls",new{asset=van.id,history=new RoadHistory{profile="N1",energy="GO",firstRegistration=Dates.S(today.AddYears(-6)),lastCt=Dates.S(lastCt),ctResult="Favorable",qualified=true,standard=true}});
    Func<string,Rule> rule=control=>s.Db.data.rules.Single(r=>r.asset==van.id&&r.roadControl==control);
+   // The preview answers the qualification that was sent, before it forces it, and saves nothing.
+   Func<string,bool,string> preview=(profile,qualified)=>s.Json.Serialize(s.RoadPreview(admin,van.id,new RoadHistory{profile=profile,energy="GO",firstRegistration="2020-03-01",lastCt="2024-03-10",ctResult="Favorable",qualified=qualified,standard=qualified}));
+   ok(preview("M1",true).StartsWith("{\"qualified\":true")&&preview("",false).StartsWith("{\"qualified\":false")&&s.Db.data.assets.Single(a=>a.id==van.id).road.profile=="N1","aperçu routier : qualification envoyée rendue, rien d’enregistré");
    ok(rule("ct").fixedDate==Dates.S(lastCt.AddMonths(24).AddDays(-1))&&rule("ct").active&&Engine.Next(s.Db.data,rule("ct"),today).status=="Planifié"&&Engine.Next(s.Db.data,rule("ct"),today).legalStatus=="Applicabilité vérifiée","suivi CT synchronisé, vérifié et planifié");
    ok(rule("pollution").fixedDate==Dates.S(lastCt.AddMonths(12).AddDays(-1))&&rule("pollution").windowStart==Dates.S(lastCt.AddMonths(10))&&Engine.Next(s.Db.data,rule("pollution"),today).status=="En retard","suivi antipollution synchronisé et en retard");
    ok(SelfTest.Refusal(()=>SelfTest.Do(s,admin,"rule",new Rule{id=rule("ct").id,asset=van.id,name="CT"})).Contains("Contrôles routiers"),"suivis routiers modifiables seulement par la fiche routière");

@@ -205,7 +205,7 @@ namespace ParcPilot360
  /// The preview works on clones, so nothing is saved. For FR with a profile other than "" or OTHER
  /// and no CT exemption, qualified and standard are forced on.
  /// </summary>
- public object RoadPreview(SiteUser u,string id,RoadHistory value){lock(Gate){var a=RequireAsset(u,id);if(!Can(u,a)||Catalog.Family(a)!="Véhicules routiers")throw new AccessDenied("Véhicule hors domaine.");var s=Clone(Db.data);var asset=s.assets.First(x=>x.id==id);var h=Clone(value);bool wasQualified=!h.qualified;var country=h.registrationCountry==""?s.company.country:h.registrationCountry;if(country=="FR"&&h.profile!="OTHER"&&h.profile!=""&&!h.ctExempt){h.qualified=true;h.standard=true;}
+ public object RoadPreview(SiteUser u,string id,RoadHistory value){lock(Gate){var a=RequireAsset(u,id);if(!Can(u,a)||Catalog.Family(a)!="Véhicules routiers")throw new AccessDenied("Véhicule hors domaine.");var s=Clone(Db.data);var asset=s.assets.First(x=>x.id==id);var h=Clone(value);bool wasQualified=h.qualified;var country=h.registrationCountry==""?s.company.country:h.registrationCountry;if(country=="FR"&&h.profile!="OTHER"&&h.profile!=""&&!h.ctExempt){h.qualified=true;h.standard=true;}
  RoadControls.Set(s,asset,h,u.name);return new{qualified=wasQualified,rules=s.rules.Where(r=>r.asset==id&&r.roadControl!="").Select(r=>new{r.name,r.fixedDate,r.windowStart,r.source,status=Engine.Next(s,r,DateTime.Today).status,blocking=!RoadControls.NotApplicable(s,r)})};}}
 
  /// <summary>
