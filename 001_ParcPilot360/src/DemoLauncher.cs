@@ -11,11 +11,13 @@ internal class DemoLauncher
     static int Main(string[] args)
     {
         Application.EnableVisualStyles();
+        string root = null;
         try
         {
             WindowsRequirements.Require();
-            // Each run gets a new folder because ExtractToFile throws if a file already exists.
-            string root = Path.Combine(Path.GetTempPath(), "ParcPilot360-Demo-Runtime-" + Guid.NewGuid().ToString("N"));
+            // Each run gets a new folder because ExtractToFile throws if a file already exists; it is
+            // deleted once the host has exited.
+            root = Path.Combine(Path.GetTempPath(), "ParcPilot360-Demo-Runtime-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
             using (Stream resource = Assembly.GetExecutingAssembly().GetManifestResourceStream("DemoPayload"))
             using (ZipArchive archive = new ZipArchive(resource, ZipArchiveMode.Read))
@@ -34,9 +36,10 @@ internal class DemoLauncher
             string forwardedArguments = "";
             if (args.Length == 2 && args[0] == "--verify-demo")
             {
-                // A quote or newline could break out of the quoted argument passed to the host.
+                // A quote or newline could break out of the quoted argument passed to the host, and a
+                // trailing backslash is doubled so that it does not escape the closing quote.
                 if (args[1].Contains("\"") || args[1].Contains("\n")) throw new Exception("Chemin de preuve invalide.");
-                forwardedArguments = "--verify-demo \"" + Path.GetFullPath(args[1]) + "\"";
+                forwardedArguments = "--verify-demo \"" + Path.GetFullPath(args[1]) + (Path.GetFullPath(args[1]).EndsWith("\\") ? "\\" : "") + "\"";
             }
             using (Process process = Process.Start(new ProcessStartInfo(Path.Combine(root, "ParcPilot360_DemoHost.exe"), forwardedArguments) { WorkingDirectory = root, UseShellExecute = false }))
             {
@@ -50,6 +53,10 @@ internal class DemoLauncher
             // message box and exits with 1.
             MessageBox.Show("La démonstration n’a pas pu démarrer : " + error.Message, "ParcPilot360 — démonstration");
             return 1;
+        }
+        finally
+        {
+            try { if (root != null && Directory.Exists(root)) Directory.Delete(root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
     }
 }

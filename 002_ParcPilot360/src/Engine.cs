@@ -151,7 +151,8 @@ public static class Engine
             var a=s.assets.FirstOrDefault(x=>x.id==j.asset);string fam=a==null?"Autres":Catalog.Family(a);
             // Completed work is counted at its actual amount, and only when dated inside the year.
             if(j.status=="Réalisé"){if(dt>=y0&&dt<y2)f.events.Add(new Event{asset=j.asset,rule=j.rule,job=j.id,name=j.name,date=dt.Value,amount=j.actual,origin="Réalisé",family=fam});continue;}
-            if(dt>=y2)continue;
+            // A job counted outside the year (before it when budgeting a later year) neither adds nor replaces anything.
+            if(dt>=y2||(dt.Value<now.Date?now.Date:dt.Value)<y0)continue;
             // Un plan estimé n'ajoute pas de montant à un engagement connu : substitution, même exercice.
             var est=f.events.Where(e=>e.rule!=""&&e.rule==j.rule&&e.job==""&&e.origin=="Estimé").OrderBy(e=>Math.Abs((e.date-dt.Value).TotalDays)).FirstOrDefault();
             if(est!=null)f.events.Remove(est);

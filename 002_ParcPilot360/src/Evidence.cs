@@ -114,7 +114,8 @@ namespace ParcPilot360
                 // Spaces between digit groups are kept and the decimal part is dropped. "125 000
                 // km" gives 125000.
                 if (d.km == null) { var m = Regex.Match(s, @"(?<n>\d[\d \u00a0]*)(?:[.,]\d+)?\s*km\b", RegexOptions.IgnoreCase); if (m.Success) { decimal? v = Money(m.Groups["n"].Value); if (v != null) d.km = (double)v.Value; } }
-                if (d.hours == null) { var m = Regex.Match(s, @"(?:HORAMETRE|COMPTEUR\s*(?:MOTEUR|GROUPE|HEURES)?|HEURES\s*(?:MOTEUR|GROUPE|D.UTILISATION))\s*[:=]?\s*(?<h>\d+(?:[.,]\d+)?)\s*(?:H|HEURES)?", RegexOptions.IgnoreCase); if (m.Success) { decimal? v = Money(m.Groups["h"].Value); if (v != null) d.hours = (double)v.Value; } }
+                // A counter reading followed by km is the odometer, not engine hours.
+                if (d.hours == null) { var m = Regex.Match(s, @"(?:HORAMETRE|COMPTEUR\s*(?:MOTEUR|GROUPE|HEURES)?|HEURES\s*(?:MOTEUR|GROUPE|D.UTILISATION))\s*[:=]?\s*(?<h>\d+(?:[.,]\d+)?)(?![\d \u00a0.,]*km\b)\s*(?:H|HEURES)?", RegexOptions.IgnoreCase); if (m.Success) { decimal? v = Money(m.Groups["h"].Value); if (v != null) d.hours = (double)v.Value; } }
                 // A semicolon row takes precedence over the free-text pattern:
                 // ref;label;qty;unit;price[;discount;total;position]. Quantity and price must both
                 // parse, and a missing discount is 0.

@@ -132,6 +132,11 @@ namespace ParcPilot360 {
    SelfTest.Do(s,admin,"job",new Job{asset=soon.id,rule=s.Db.data.rules.Single(r=>r.asset==soon.id).id,name="Révision",date=SelfTest.Day(5),status="Programmé"});
    var plan=Programme.Build(s.Db.data,today);var soonPlan=plan.Single(p=>p.asset==soon.id);
    ok(plan.Select(p=>p.deadline).SequenceEqual(plan.Select(p=>p.deadline).OrderBy(d=>d??DateTime.MaxValue))&&soonPlan.prepareBy==today.AddDays(7-14)&&soonPlan.job!=""&&soonPlan.averageHours==10&&Anticipation.Evaluate(s.Db.data,today).alerts.Single(a=>a.asset==soon.id).action=="Vérifier l’intervention existante","programme par échéance avec date de préparation et intervention liée");
+   // Next year's budget: a job programmed this year on a plan leaves the plan's estimate of next year.
+   var fire=SelfTest.Add(s,admin,"Extincteur atelier","EXT-2","Extincteur");SelfTest.Do(s,admin,"rule",new Rule{asset=fire.id,name="Révision",baseDate=Dates.S(new DateTime(today.Year-1,7,1)),baselineBy="Atelier",months=24,budget=100,active=true});
+   SelfTest.Do(s,admin,"job",new Job{asset=fire.id,rule=s.Db.data.rules.Single(r=>r.asset==fire.id).id,name="Révision",date=Dates.S(new DateTime(today.Year,12,31)),amount=90,status="Programmé"});
+   var budget=Engine.Budget(s.Db.data,today.Year+1,today).events.Where(e=>e.asset==fire.id).ToList();
+   ok(budget.Count==1&&budget[0].origin=="Estimé"&&budget[0].amount==100&&budget[0].date==new DateTime(today.Year+1,7,1),"budget de l’année suivante : intervention de cette année sans retrait de l’estimation");
   });}
  }
 
