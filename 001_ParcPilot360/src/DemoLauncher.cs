@@ -39,7 +39,8 @@ internal class DemoLauncher
                 // A quote or newline could break out of the quoted argument passed to the host, and a
                 // trailing backslash is doubled so that it does not escape the closing quote.
                 if (args[1].Contains("\"") || args[1].Contains("\n")) throw new Exception("Chemin de preuve invalide.");
-                forwardedArguments = "--verify-demo \"" + Path.GetFullPath(args[1]) + (Path.GetFullPath(args[1]).EndsWith("\\") ? "\\" : "") + "\"";
+                string proof = Path.GetFullPath(args[1]);
+                forwardedArguments = "--verify-demo \"" + proof + (proof.EndsWith("\\") ? "\\" : "") + "\"";
             }
             using (Process process = Process.Start(new ProcessStartInfo(Path.Combine(root, "ParcPilot360_DemoHost.exe"), forwardedArguments) { WorkingDirectory = root, UseShellExecute = false }))
             {

@@ -151,13 +151,13 @@ public static class Engine
             var a=s.assets.FirstOrDefault(x=>x.id==j.asset);string fam=a==null?"Autres":Catalog.Family(a);
             // Completed work is counted at its actual amount, and only when dated inside the year.
             if(j.status=="Réalisé"){if(dt>=y0&&dt<y2)f.events.Add(new Event{asset=j.asset,rule=j.rule,job=j.id,name=j.name,date=dt.Value,amount=j.actual,origin="Réalisé",family=fam});continue;}
+            // An open job dated before today is counted today and flagged as overdue.
+            var cur=dt.Value<now.Date?now.Date:dt.Value;
             // A job counted outside the year (before it when budgeting a later year) neither adds nor replaces anything.
-            if(dt>=y2||(dt.Value<now.Date?now.Date:dt.Value)<y0)continue;
+            if(dt>=y2||cur<y0)continue;
             // Un plan estimé n'ajoute pas de montant à un engagement connu : substitution, même exercice.
             var est=f.events.Where(e=>e.rule!=""&&e.rule==j.rule&&e.job==""&&e.origin=="Estimé").OrderBy(e=>Math.Abs((e.date-dt.Value).TotalDays)).FirstOrDefault();
             if(est!=null)f.events.Remove(est);
-            // An open job dated before today is counted today and flagged as overdue.
-            var cur=dt.Value<now.Date?now.Date:dt.Value;
             if(cur>=y0&&cur<y2)f.events.Add(new Event{asset=j.asset,rule=j.rule,job=j.id,name=j.name,date=cur,amount=j.amount,origin=(j.status=="Devis accepté"||j.status=="Programmé")?"Engagé":"Estimé",family=fam,overdue=dt.Value<now.Date});
         }
         if(f.Unknown>0)f.warnings.Add(f.Unknown+" occurrence(s) sans montant : total incomplet, ce ne sont pas des coûts nuls.");
